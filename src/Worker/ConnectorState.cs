@@ -1,0 +1,16 @@
+namespace FenbeBex.Worker;
+
+/// <summary>High-level mode shown in the tray tooltip / ongoing notification.</summary>
+public enum ConnectorState
+{
+    /// <summary>
+    /// Each value's integer comes from its declaration order.
+    /// </summary>
+    NotConfigured,
+    NeedsPairing,
+    Connecting,
+    Online,
+    TallyUnreachable,
+    Error,
+    Stopped,
+}
