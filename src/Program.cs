@@ -32,8 +32,8 @@ static class Program
             return;
         }
 
-        ApplicationConfiguration.Initialize();
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
 
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
             FileLog.Error("Unhandled exception", e.ExceptionObject as Exception ?? new Exception("unknown"));

@@ -3,6 +3,9 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using FenbeBex.Logging;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
 
 namespace FenbeBex.Protocol;
 
@@ -13,17 +16,17 @@ namespace FenbeBex.Protocol;
 public sealed class CommandVerifier
 {
     /// <summary>
-    /// Loaded once in the constructor. A missing resource throws InvalidOperationException, and
-    /// ImportFromPem throws on a malformed PEM, so construction fails rather than verifying with no
-    /// key.
+    /// Loaded once in the constructor. A missing resource, a malformed PEM or one that holds no EC
+    /// public key throws, so construction fails rather than verifying with no key. BouncyCastle
+    /// verifies because Mono has no ECDSA.
     /// </summary>
-    private readonly ECDsa _ecdsa;
+    private readonly ECPublicKeyParameters _publicKey;
 
     public CommandVerifier()
     {
         var pem = LoadEmbeddedPublicKeyPem();
-        _ecdsa = ECDsa.Create();
-        _ecdsa.ImportFromPem(pem);
+        _publicKey = new PemReader(new StringReader(pem)).ReadObject() as ECPublicKeyParameters
+            ?? throw new InvalidOperationException("Embedded ec_public.pem holds no EC public key.");
     }
 
     public VerifyResult Verify(Envelope env, string connectorUid)
@@ -64,7 +67,10 @@ public sealed class CommandVerifier
         {
             // Only DER-encoded signatures are accepted; a raw r||s signature returns false or
             // throws.
-            good = _ecdsa.VerifyData(canonicalBytes, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+            var verifier = SignerUtilities.GetSigner("SHA-256withECDSA");
+            verifier.Init(false, _publicKey);
+            verifier.BlockUpdate(canonicalBytes, 0, canonicalBytes.Length);
+            good = verifier.VerifySignature(signature);
         }
         catch (Exception ex)
         {

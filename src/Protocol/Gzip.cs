@@ -25,7 +25,7 @@ public static class GzipHelper
         Directory.CreateDirectory(OutboxDir);
         var path = System.IO.Path.Combine(OutboxDir, $"{commandId}.xml.gz");
         using (var output = new FileStream(path, FileMode.Create, FileAccess.Write))
-        using (var gzip = new GZipStream(output, CompressionLevel.SmallestSize))
+        using (var gzip = new GZipStream(output, CompressionLevel.Optimal))
         {
             gzip.Write(raw, 0, raw.Length);
         }

@@ -256,7 +256,7 @@ public sealed class ConnectorWorker : IDisposable
 
             try
             {
-                var resp = await _api.PollAsync(apiBaseUrl, accessToken, waitSeconds: 2, ct);
+                var resp = await _api.PollAsync(apiBaseUrl, accessToken, limit: 2, ct);
                 lock (_lock) _lastPollUtc = DateTime.UtcNow;
 
                 errorBackoff = 0;
