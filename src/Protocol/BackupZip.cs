@@ -1,5 +1,4 @@
 using System.IO;
-using FenbeBex.Config;
 using ICSharpCode.SharpZipLib.Zip;
 
 namespace FenbeBex.Protocol;
@@ -13,17 +12,14 @@ public sealed class BackupZip
 
 public static class BackupZipper
 {
-    private static readonly string OutboxDir =
-        System.IO.Path.Combine(ConfigStore.DataDirectory, "outbox");
-
     /// <summary>
     /// Zips the whole company folder to outbox/{commandId}.zip, replacing any earlier file for that
     /// id. An empty password leaves the zip unprotected. The hash and size describe the zip file.
     /// </summary>
     public static BackupZip Create(long commandId, string companyDataDir, string password)
     {
-        Directory.CreateDirectory(OutboxDir);
-        var path = System.IO.Path.Combine(OutboxDir, $"{commandId}.zip");
+        Directory.CreateDirectory(GzipHelper.OutboxDir);
+        var path = System.IO.Path.Combine(GzipHelper.OutboxDir, $"{commandId}.zip");
         var zipper = new FastZip { Password = string.IsNullOrEmpty(password) ? null : password, CreateEmptyDirectories = true };
         // CreateZip closes the file before returning, so it is complete when hashed and measured.
         zipper.CreateZip(path, companyDataDir, recurse: true, fileFilter: null);

@@ -13,7 +13,7 @@ public sealed class GzipFile
 
 public static class GzipHelper
 {
-    private static readonly string OutboxDir =
+    internal static readonly string OutboxDir =
         System.IO.Path.Combine(ConfigStore.DataDirectory, "outbox");
 
     /// <summary>
