@@ -67,17 +67,25 @@ public static class TallyDataLocator
             {
                 continue;
             }
-            foreach (var proc in procs)
+            try
             {
-                try
+                foreach (var proc in procs)
                 {
-                    var path = proc.MainModule?.FileName;
-                    if (!string.IsNullOrEmpty(path)) return path;
+                    try
+                    {
+                        var path = proc.MainModule?.FileName;
+                        if (!string.IsNullOrEmpty(path)) return path;
+                    }
+                    catch
+                    {
+                        // access denied for elevated/other-user processes — skip
+                    }
                 }
-                catch
-                {
-                    // access denied for elevated/other-user processes — skip
-                }
+            }
+            finally
+            {
+                // Releases every process handle, including those after the one returned.
+                foreach (var proc in procs) proc.Dispose();
             }
         }
         return null;

@@ -214,15 +214,20 @@ public sealed class ConnectorWorker : IDisposable
         // Cancels any previous loops so at most one poll and one heartbeat loop share this worker.
         Stop();
 
+        CancellationToken ct;
         lock (_lock)
         {
             // Neither loop starts when unconfigured or unpaired; only the state is updated.
             if (!_config.IsConfigured) { SetStateLocked(ConnectorState.NotConfigured, "Set the connector_api URL in Settings."); return; }
             if (!_config.IsPaired) { SetStateLocked(ConnectorState.NeedsPairing, "Enter a pairing code in Settings."); return; }
+            // A Start on another thread may have set a source since the Stop above; it is cancelled
+            // too, and the token is read under the lock so a concurrent Stop cannot null it first.
+            _cts?.Cancel();
+            _cts?.Dispose();
             _cts = new CancellationTokenSource();
+            ct = _cts.Token;
         }
 
-        var ct = _cts.Token;
         _pollTask = Task.Run(() => PollLoopAsync(ct));
         _heartbeatTask = Task.Run(() => HeartbeatLoopAsync(ct));
     }

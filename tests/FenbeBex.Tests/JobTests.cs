@@ -202,6 +202,14 @@ public sealed class JobTests : IClassFixture<StandIns>, IDisposable
         Assert.Equal(("localhost", 9000), (saved.GetProperty("TallyHost").GetString(), saved.GetProperty("TallyPort").GetInt32()));
         Assert.True(worker.IsRunning);
         await UntilAsync(() => worker.Snapshot().State == ConnectorState.Online);
+
+        // Starts on several threads at once, as when settings are applied while pairing completes,
+        // neither throw nor leave loops that Stop cannot reach.
+        await Task.WhenAll(Enumerable.Range(0, 50).Select(_ => Task.Run(worker.Start)));
+        worker.Stop();
+        await UntilAsync(() => worker.Snapshot().State == ConnectorState.Stopped);
+        await Task.Delay(4000);
+        Assert.Equal(ConnectorState.Stopped, worker.Snapshot().State);
     }
 
     public void Dispose() => _worker?.Dispose();
