@@ -32,11 +32,11 @@ public sealed class CommandProcessor
         var verdict = _verifier.Verify(env, connectorUid);
         if (verdict == VerifyResult.SignatureInvalid)
         {
-            return await FailAsync(apiBaseUrl, token(), env.CommandId, "signature_invalid", "verification failed", ct);
+            return await FailAsync(apiBaseUrl, token(), env.CommandId, Outcomes.SignatureInvalid, "verification failed", ct);
         }
         if (verdict == VerifyResult.Expired)
         {
-            return await FailAsync(apiBaseUrl, token(), env.CommandId, "expired", null, ct);
+            return await FailAsync(apiBaseUrl, token(), env.CommandId, Outcomes.Expired, null, ct);
         }
 
         // tally_request and tally_backup get the token getter rather than its value, so their
@@ -48,7 +48,7 @@ public sealed class CommandProcessor
             "ping" => await HandlePingAsync(env, apiBaseUrl, token(), ct),
             "update_connector" => await HandleUpdateConnectorAsync(env, apiBaseUrl, token(), ct),
             "tally_backup" => await HandleBackupAsync(env, apiBaseUrl, token, tallyDataPath, ct),
-            _ => await FailAsync(apiBaseUrl, token(), env.CommandId, "rejected_by_policy", "unknown type " + env.Type, ct),
+            _ => await FailAsync(apiBaseUrl, token(), env.CommandId, Outcomes.RejectedByPolicy, "unknown type " + env.Type, ct),
         };
     }
 
@@ -79,12 +79,12 @@ public sealed class CommandProcessor
         // the error text tells them apart.
         if (string.IsNullOrWhiteSpace(tallyDataPath))
         {
-            return await FailAsync(apiBaseUrl, token(), env.CommandId, "backup_path_missing",
+            return await FailAsync(apiBaseUrl, token(), env.CommandId, Outcomes.BackupPathMissing,
                 "Tally data folder is not set in the connector Settings.", ct);
         }
         if (string.IsNullOrWhiteSpace(companyNumber))
         {
-            return await FailAsync(apiBaseUrl, token(), env.CommandId, "backup_path_missing",
+            return await FailAsync(apiBaseUrl, token(), env.CommandId, Outcomes.BackupPathMissing,
                 "No Tally company number for this company.", ct);
         }
 
@@ -92,7 +92,7 @@ public sealed class CommandProcessor
         string companyDataDir = Path.Combine(tallyDataPath, companyNumber);
         if (!Directory.Exists(companyDataDir))
         {
-            return await FailAsync(apiBaseUrl, token(), env.CommandId, "backup_path_missing",
+            return await FailAsync(apiBaseUrl, token(), env.CommandId, Outcomes.BackupPathMissing,
                 "Company data folder not found: " + companyDataDir, ct);
         }
 
@@ -104,14 +104,14 @@ public sealed class CommandProcessor
         }
         catch (Exception ex)
         {
-            return await FailAsync(apiBaseUrl, token(), env.CommandId, "tally_error", "zip failed: " + ex.Message, ct);
+            return await FailAsync(apiBaseUrl, token(), env.CommandId, Outcomes.TallyError, "zip failed: " + ex.Message, ct);
         }
 
         FileLog.Info($"  backed up '{companyName}' ({companyNumber}) -> {zip.Size} bytes, uploading");
 
         var meta = new Dictionary<string, object?>
         {
-            ["outcome"] = "ok",
+            ["outcome"] = Outcomes.Ok,
             ["sha256"] = zip.Sha256,
             ["raw_size_bytes"] = zip.Size,
         };
@@ -129,7 +129,7 @@ public sealed class CommandProcessor
             FileLog.Warn("  backup upload failed; keeping outbox file " + zip.Path + ": " + ex.Message);
             throw;
         }
-        return "ok";
+        return Outcomes.Ok;
     }
 
     private async Task<string> HandleTallyRequestAsync(
@@ -141,7 +141,7 @@ public sealed class CommandProcessor
         // An empty target skips the probe entirely. The command's own timeout bounds the probe.
         if (target.Length > 0 && !await TallyCompanyProbe.IsCompanyOpenAsync(tallyUrl, target, env.TimeoutSeconds, ct))
         {
-            return await FailAsync(apiBaseUrl, token(), env.CommandId, "company_not_open",
+            return await FailAsync(apiBaseUrl, token(), env.CommandId, Outcomes.CompanyNotOpen,
                 "Company '" + target + "' is not open in Tally; skipped to avoid a Tally crash.", ct);
         }
 
@@ -155,11 +155,11 @@ public sealed class CommandProcessor
         }
         catch (TallyTimeoutException ex)
         {
-            return await FailAsync(apiBaseUrl, token(), env.CommandId, "timeout", ex.Message, ct);
+            return await FailAsync(apiBaseUrl, token(), env.CommandId, Outcomes.Timeout, ex.Message, ct);
         }
         catch (TallyUnreachableException ex)
         {
-            return await FailAsync(apiBaseUrl, token(), env.CommandId, "tally_unreachable", ex.Message, ct);
+            return await FailAsync(apiBaseUrl, token(), env.CommandId, Outcomes.TallyUnreachable, ex.Message, ct);
         }
 
         var gz = GzipHelper.Compress(env.CommandId, resp.Body);
@@ -169,7 +169,7 @@ public sealed class CommandProcessor
         // output, not from resp.Body.
         var meta = new Dictionary<string, object?>
         {
-            ["outcome"] = "ok",
+            ["outcome"] = Outcomes.Ok,
             ["tally_http_status"] = resp.HttpStatus,
             ["source_charset"] = resp.Charset,
             ["raw_size_bytes"] = resp.Body.Length,
@@ -190,7 +190,7 @@ public sealed class CommandProcessor
             // Keep the file so a later retry can re-attempt this upload.
             FileLog.Warn("  upload not confirmed; keeping outbox file " + gz.Path);
         }
-        return "ok";
+        return Outcomes.Ok;
     }
 
     /// <summary>
@@ -201,7 +201,7 @@ public sealed class CommandProcessor
         // Answered without touching Tally.
         var meta = new Dictionary<string, object?>
         {
-            ["outcome"] = "ok",
+            ["outcome"] = Outcomes.Ok,
             ["result"] = new Dictionary<string, object?>
             {
                 ["tally_status"] = "running",
@@ -216,7 +216,7 @@ public sealed class CommandProcessor
 
         await _api.UploadMetaResultAsync(apiBaseUrl, token, env.CommandId, meta, ct);
         FileLog.Info("  ping answered");
-        return "ok";
+        return Outcomes.Ok;
     }
 
     private async Task<string> HandleUpdateConnectorAsync(Envelope env, string apiBaseUrl, string token, CancellationToken ct)
@@ -234,7 +234,7 @@ public sealed class CommandProcessor
 
         var meta = new Dictionary<string, object?>
         {
-            ["outcome"] = "ok",
+            ["outcome"] = Outcomes.Ok,
             ["result"] = new Dictionary<string, object?>
             {
                 ["acknowledged"] = true,
@@ -246,7 +246,7 @@ public sealed class CommandProcessor
 
         await _api.UploadMetaResultAsync(apiBaseUrl, token, env.CommandId, meta, ct);
         FileLog.Info("  update_connector acknowledged");
-        return "ok";
+        return Outcomes.Ok;
     }
 
     /// <summary>

@@ -286,7 +286,7 @@ public sealed class ConnectorWorker : IDisposable
                         lock (_lock) _lastCommandInfo = $"#{env.CommandId} {env.Type}{forCompany} → {result} at {DateTime.Now:HH:mm:ss}";
                         // Only "tally_unreachable" changes state; other results leave the
                         // processing message in place.
-                        if (result == "tally_unreachable") SetState(ConnectorState.TallyUnreachable, "Tally unreachable at " + tallyUrl);
+                        if (result == Outcomes.TallyUnreachable) SetState(ConnectorState.TallyUnreachable, "Tally unreachable at " + tallyUrl);
                     }
                 }
 
