@@ -222,13 +222,13 @@ public sealed class CommandProcessor
     private async Task<string> HandleUpdateConnectorAsync(Envelope env, string apiBaseUrl, string token, CancellationToken ct)
     {
         // v1 does not self-update: report acknowledged, take no further action.
-        string? target = null;
+        string? targetVersion = null;
         try
         {
             using var doc = JsonDocument.Parse(string.IsNullOrEmpty(env.Body) ? "{}" : env.Body);
             // target_version stays null when the key is absent. It also stays null when the value
             // is not a string, because GetString throws into the catch.
-            if (doc.RootElement.TryGetProperty("target_version", out var tv)) { target = tv.GetString(); }
+            if (doc.RootElement.TryGetProperty("target_version", out var tv)) { targetVersion = tv.GetString(); }
         }
         catch { /* ignore */ }
 
@@ -239,7 +239,7 @@ public sealed class CommandProcessor
             {
                 ["acknowledged"] = true,
                 ["current_version"] = ConnectorApiClient.ConnectorVersion,
-                ["target_version"] = target,
+                ["target_version"] = targetVersion,
                 ["note"] = "self-update not supported in v1; acknowledged only",
             },
         };

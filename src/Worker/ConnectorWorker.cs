@@ -334,8 +334,8 @@ public sealed class ConnectorWorker : IDisposable
             try
             {
                 // Reports "not_running" only while the state is TallyUnreachable.
-                var tally = _state == ConnectorState.TallyUnreachable ? "not_running" : "running";
-                var refreshed = await _api.HeartbeatAsync(apiBaseUrl, accessToken, tally, ct);
+                var tallyStatus = _state == ConnectorState.TallyUnreachable ? "not_running" : "running";
+                var refreshed = await _api.HeartbeatAsync(apiBaseUrl, accessToken, tallyStatus, ct);
                 // A null result means no new token; a refreshed token is saved at once.
                 if (refreshed != null)
                 {
