@@ -5,17 +5,13 @@ namespace FenbeBex.Protocol;
 /// </summary>
 public static class Outcomes
 {
-    /// <summary>
-    /// These strings are sent to the server, so changing one changes the protocol.
-    /// </summary>
+    // These strings are sent to the server, so changing one changes the protocol.
     public const string Ok = "ok";
     public const string TallyUnreachable = "tally_unreachable"; // reachability/network only — NEVER for a real Tally error
     public const string CompanyNotOpen = "company_not_open";
     public const string Timeout = "timeout";
     public const string TallyError = "tally_error"; // a <LINEERROR> — never mapped to tally_unreachable
-    /// <summary>
-    /// SignatureInvalid and Expired correspond to the non-Ok VerifyResult values.
-    /// </summary>
+    // SignatureInvalid and Expired correspond to the non-Ok VerifyResult values.
     public const string SignatureInvalid = "signature_invalid";
     public const string Expired = "expired";
     public const string RejectedByPolicy = "rejected_by_policy";
@@ -25,9 +21,7 @@ public static class Outcomes
 /// <summary>Result of validating a signed command envelope before executing it.</summary>
 public enum VerifyResult
 {
-    /// <summary>
-    /// Values are explicit. Ok is 0, so default(VerifyResult) is Ok.
-    /// </summary>
+    // Values are explicit. Ok is 0, so default(VerifyResult) is Ok.
     Ok = 0,
     SignatureInvalid = 1,
     Expired = 2,

@@ -6,10 +6,8 @@ namespace FenbeBex.Protocol;
 /// <summary>A Tally company the agent has synced before.</summary>
 public sealed class SyncedCompanyDto
 {
-    /// <summary>
-    /// Dates stay as the server's strings and are never parsed here, so their format cannot break
-    /// deserialization.
-    /// </summary>
+    // Dates stay as the server's strings and are never parsed here, so their format cannot break
+    // deserialization.
     [JsonPropertyName("name")]
     public string Name { get; set; } = "";
 

@@ -3,9 +3,7 @@ namespace FenbeBex.Worker;
 /// <summary>High-level mode shown in the tray tooltip / ongoing notification.</summary>
 public enum ConnectorState
 {
-    /// <summary>
-    /// Each value's integer comes from its declaration order.
-    /// </summary>
+    // Each value's integer comes from its declaration order.
     NotConfigured,
     NeedsPairing,
     Connecting,

@@ -5,9 +5,7 @@ namespace FenbeBex.Worker;
 /// Immutable snapshot of connector status for the UI.
 public sealed class StatusSnapshot
 {
-    /// <summary>
-    /// Required members must be set in every initializer; the rest default to null or false.
-    /// </summary>
+    // Required members must be set in every initializer; the rest default to null or false.
     public required ConnectorState State { get; init; }
     public required string Message { get; init; }
     public DateTime? LastPollUtc { get; init; }
